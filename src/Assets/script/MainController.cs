@@ -1,0 +1,73 @@
+using System.Collections;
+using System.Collections.Generic;
+using Boo.Lang;
+using Boo.Lang.Runtime;
+using UnityEngine;
+
+[System.Serializable]
+public partial class MainController : MonoBehaviour
+{
+	[System.Serializable]
+	internal sealed partial class PairGenerator : GenericGenerator<string>
+	{
+		[System.Serializable]
+		internal class Enumerator : IEnumerator<string>, System.IDisposable, System.ICloneable
+		{
+			private MainController.a generator;
+
+			private IEnumerator<int> indices;
+
+			private string current;
+
+			public Enumerator(MainController.a generator)
+			{
+				this.generator = generator;
+				Reset();
+			}
+
+			public virtual void Reset()
+			{
+				indices = Builtins.range(0, 8, 2).GetEnumerator();
+			}
+
+			object IEnumerator.Current
+			{
+				[DuckTyped]
+				get
+				{
+					return current;
+				}
+			}
+
+			public virtual string Current
+			{
+				get
+				{
+					return current;
+				}
+			}
+
+			public virtual bool MoveNext()
+			{
+				if (indices.MoveNext())
+				{
+					int index = indices.Current;
+					current = RuntimeServices.Mid(generator.i, index, checked(index + 2));
+					return true;
+				}
+				return false;
+			}
+
+			[DuckTyped]
+			public virtual object Clone()
+			{
+				return MemberwiseClone();
+			}
+
+			public virtual void Dispose()
+			{
+				indices.Dispose();
+			}
+		}
+	}
+}
