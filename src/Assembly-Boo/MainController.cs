@@ -246,6 +246,55 @@ public partial class MainController : MonoBehaviour
 
     }
 
+    public void Initialize(bool first)
+    {
+        MainController _self_ = this;
+
+        game_state = "menu";
+        join_by_ip = false;
+        ready_players = new List();
+        player_scores = new Hash();
+        candy_scores = new List();
+        current_touches = new Hash();
+        side_to_conn = new Hash();
+        conn_to_side = new Hash();
+        picking_player = -1;
+        foreach (object tag_name in new List(new object[]
+        {
+            "candy",
+            "bowl"
+        }))
+        {
+            foreach (GameObject left_over in GameObject.FindGameObjectsWithTag((string)tag_name))
+            {
+                UnityEngine.Object.Destroy(left_over);
+            }
+
+        }
+
+        if (first)
+        {
+            foreach (object warn_name in new List(new WarningImageNames(_self_)))
+            {
+                warning_imgs[warn_name] = Resources.Load(RuntimeServices.op_Addition("warning_", warn_name));
+            }
+
+            textures["pick_bowl"] = Resources.Load("pick_bowl");
+            connect_icon_tex["noplayer"] = Resources.Load("noplayer");
+            connect_icon_tex["player"] = Resources.Load("player");
+            foreach (object sound_name in miss_sound_names)
+            {
+                miss_sounds.Add(Resources.Load((string)sound_name));
+            }
+
+            multitouch_warning = !Input.multiTouchEnabled;
+            Screen.sleepTimeout = SleepTimeout.NeverSleep;
+            my_name = SystemInfo.deviceName;
+            server_message = RuntimeServices.op_Addition(RuntimeServices.op_Addition(RuntimeServices.op_Addition("CandyBattle##", version.ToString()), "##"), my_name);
+        }
+
+    }
+
     public void Update()
     {
         if (Input.acceleration.magnitude != 0)

@@ -4,22 +4,20 @@ using Boo.Lang;
 using Boo.Lang.Runtime;
 using UnityEngine;
 
-[System.Serializable]
 public partial class MainController : MonoBehaviour
 {
-	[System.Serializable]
-	internal sealed partial class PairGenerator : GenericGenerator<string>
+	internal sealed partial class HexOctets : GenericGenerator<string>
 	{
 		[System.Serializable]
 		internal class Enumerator : IEnumerator<string>, System.IDisposable, System.ICloneable
 		{
-			private MainController.a generator;
+			private HexToIPClosure generator;
 
 			private IEnumerator<int> indices;
 
 			private string current;
 
-			public Enumerator(MainController.a generator)
+			public Enumerator(HexToIPClosure generator)
 			{
 				this.generator = generator;
 				Reset();
@@ -52,7 +50,7 @@ public partial class MainController : MonoBehaviour
 				if (indices.MoveNext())
 				{
 					int index = indices.Current;
-					current = RuntimeServices.Mid(generator.i, index, checked(index + 2));
+					current = RuntimeServices.Mid(generator.ip_hex, index, checked(index + 2));
 					return true;
 				}
 				return false;
