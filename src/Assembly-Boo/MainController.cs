@@ -1328,7 +1328,7 @@ public partial class MainController : MonoBehaviour
                 for (i = 0; i != Network.connections.Length; i += 1)
                 {
                     string score_state = "loser";
-                    if (RuntimeServices.EqualityOperator(player_scores[i], rankings[0]))
+                    if (RuntimeServices.EqualityOperator(player_scores[i], rankings[checked(rankings.Count - 1)]))
                     {
                         score_state = "winner";
                     }
