@@ -157,13 +157,9 @@ namespace Boo.Lang.Runtime
             double a = System.Convert.ToDouble(lhs);
             double b = System.Convert.ToDouble(rhs);
             bool whole = type == typeof(int) || type == typeof(long);
-            switch (name)
+            if (name == "op_LessThan")
             {
-                case "op_LessThan": return a < b;
-                case "op_GreaterThan": return a > b;
-                case "op_LessThanOrEqual": return a <= b;
-                case "op_GreaterThanOrEqual": return a >= b;
-                case "op_Equality": return a == b;
+                return a < b;
             }
             double result = name switch
             {

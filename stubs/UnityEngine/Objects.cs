@@ -170,8 +170,6 @@ namespace UnityEngine
 
         public Rigidbody rigidbody => gameObject.rigidbody;
 
-        public Collider collider => gameObject.collider;
-
         public AudioSource audio => (AudioSource)GetComponent("AudioSource");
 
         public NetworkView networkView => (NetworkView)GetComponent("NetworkView");
