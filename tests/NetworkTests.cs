@@ -42,6 +42,8 @@ public class NetworkTests
         using Player again = new Player("127.0.0.2", prefs: prefs);
         again.Send("click 768 416");
         again.Expect("field \"127.0.0.1\"");
+        again.Send("type 127.0.0.9", "click 478 400");
+        again.Expect("box \"Failed to connect to server: ");
     }
 
     [Fact]
@@ -63,6 +65,8 @@ public class NetworkTests
             phone.Expect("Pouring candy", tick: frame);
             phone.Send("key Escape");
             phone.Expect("window \"Game versions don't match\"", tick: frame);
+            phone.Send("click 478 400");
+            phone.ExpectScreen(Player.Menu);
         }
         finally
         {

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -24,6 +25,22 @@ public class TableTests
         Table.Flick(table.bag, "bowl", 2);
         table.bag.Expect("Assign Player 1 to side 2");
         Assert.DoesNotContain(table.bag.Look().objects, o => o.Contains("bowl"));
+    }
+
+    [Fact]
+    public void Each_round_spawns_the_bowls_no_farther_out_than_the_first()
+    {
+        Device bag = InProcess.bag;
+        for (int round = 0; round < 3; round++)
+        {
+            bag.game.SpawnBowls();
+            foreach (GameObject bowl in GameObject.FindGameObjectsWithTag("bowl"))
+            {
+                Assert.InRange(Math.Abs(bowl.transform.position.x), 1.2f, 2.4f);
+                Assert.InRange(Math.Abs(bowl.transform.position.z), 1.2f, 2.4f);
+            }
+            bag.game.Initialize(false);
+        }
     }
 
     [Fact]

@@ -481,17 +481,17 @@ public partial class MainController : MonoBehaviour
                 if (GUI.Button((Rect)gui_rects["join_button"], "Share candy!"))
                 {
                     join_by_ip = true;
+                    if (PlayerPrefs.HasKey("last_server"))
+                    {
+                        server_ip = PlayerPrefs.GetString("last_server");
+                    }
+
                 }
 
             }
 
             if (join_by_ip)
             {
-                if (PlayerPrefs.HasKey("last_server"))
-                {
-                    server_ip = PlayerPrefs.GetString("last_server");
-                }
-
                 GUI.ModalWindow(1, (Rect)gui_rects["dialog_rect"], id => join_by_ip_window(id), "Join game by IP Address");
             }
 
@@ -820,7 +820,7 @@ public partial class MainController : MonoBehaviour
         for (; i != position_count; ++i)
         {
             object bowl_color = used_colors[i];
-            object pos = bowl_positions[i];
+            object pos = (Vector3)bowl_positions[i];
             Quaternion bowl_rotation = Quaternion.identity;
             bowl_rotation.eulerAngles = new Vector3(Random.Range(-80, -95), Random.Range(0, 15), 0);
             RuntimeServices.SetProperty(pos, "x", RuntimeServices.InvokeBinaryOperator("op_Multiply", RuntimeServices.GetProperty(pos, "x"), Random.Range(12, 25)/10.0));
@@ -1071,7 +1071,7 @@ public partial class MainController : MonoBehaviour
                 }
                 else
                 {
-                    pos = new Vector3(5.3f, Random.Range(5, 20)/10.0f, 0);
+                    pos = new Vector3(-5.3f, Random.Range(5, 20)/10.0f, 0);
                 }
 
             }
@@ -1362,6 +1362,7 @@ public partial class MainController : MonoBehaviour
         {
             server_name = string.Empty;
             server_ip = string.Empty;
+            server_version = 0;
         }
 
         if (Network.isClient)
