@@ -1219,11 +1219,11 @@ public partial class MainController : MonoBehaviour
     }
 
     [RPC]
-    public void SetPlayerNumber(int side)
+    public void SetPlayerNumber(int player_num)
     {
         if (Network.isClient && game_state == "pick_bowl")
         {
-            player_number = side;
+            player_number = player_num;
             game_state = "ready_up";
         }
 

@@ -55,7 +55,7 @@ public class playerwall : MonoBehaviour
 		{
 			if (other_collision.tag == "bowl")
 			{
-				candy candy2 = (candy)other_collision.GetComponent("candy");
+				candy candy_component = (candy)other_collision.GetComponent("candy");
 				((Component)Camera.main.GetComponent("MainController")).SendMessage("PickedBowl", new Hash
 				{
 					{
@@ -64,13 +64,13 @@ public class playerwall : MonoBehaviour
 					},
 					{
 						"color",
-						candy2.color
+						candy_component.color
 					}
 				});
 			}
 			if (other_collision.tag == "candy")
 			{
-				candy candy3 = (candy)other_collision.GetComponent("candy");
+				candy candy_component = (candy)other_collision.GetComponent("candy");
 				if (Network.isServer)
 				{
 					((Component)Camera.main.GetComponent("MainController")).SendMessage("SendCandy", new Hash
@@ -85,7 +85,7 @@ public class playerwall : MonoBehaviour
 						},
 						{
 							"candy_info",
-							candy3.GetInfo()
+							candy_component.GetInfo()
 						}
 					});
 				}
@@ -121,7 +121,7 @@ public class playerwall : MonoBehaviour
 						},
 						{
 							"candy_info",
-							candy3.GetInfo() + "#" + main.player_number
+							candy_component.GetInfo() + "#" + main.player_number
 						}
 					});
 				}
