@@ -412,7 +412,7 @@ public partial class MainController : MonoBehaviour
 
         }
 
-        if (game_state == "game" && Network.isServer && !(Time.time < (float)time_limit))
+        if (game_state == "game" && Network.isServer && !(Time.time < time_limit))
         {
             game_state = "show_scores";
             this.networkView.RPC("EndGame", RPCMode.Others, new object[0]);
@@ -452,7 +452,7 @@ public partial class MainController : MonoBehaviour
         {
             GUI.DrawTexture((Rect)gui_rects["fullscreen_rect"], menu_bg);
             GUI.DrawTexture((Rect)gui_rects["logo_rect"], logo);
-            RuntimeServices.SetProperty(gui_rects["logo_rect"], "y", RuntimeServices.InvokeBinaryOperator("op_Addition", RuntimeServices.GetProperty(gui_rects["logo_rect"], "y"), Mathf.Sin((float)(Time.time*2 + 0))/4));
+            RuntimeServices.SetProperty(gui_rects["logo_rect"], "y", RuntimeServices.InvokeBinaryOperator("op_Addition", RuntimeServices.GetProperty(gui_rects["logo_rect"], "y"), Mathf.Sin(Time.time*2 + 0)/4));
             if (multitouch_warning)
             {
                 GUI.ModalWindow(0, (Rect)gui_rects["dialog_rect"], id => multitouch_warning_window(id), "No multitouch detected");
@@ -523,13 +523,13 @@ public partial class MainController : MonoBehaviour
                         GUI.DrawTexture((Rect)connect_icon_rects[side], (Texture)connect_texture);
                     }
 
-                    num_candies = checked((int)GUI.VerticalSlider((Rect)gui_rects["candy_slider"], (float)num_candies, 150, 0));
-                    time_limit = checked((int)GUI.VerticalSlider((Rect)gui_rects["timer_slider"], (float)time_limit, 180, 30));
+                    num_candies = checked((int)GUI.VerticalSlider((Rect)gui_rects["candy_slider"], num_candies, 150, 0));
+                    time_limit = checked((int)GUI.VerticalSlider((Rect)gui_rects["timer_slider"], time_limit, 180, 30));
                     GUI.DrawTexture((Rect)gui_rects["candy_slider_key"], sliderkey_candy);
                     GUI.DrawTexture((Rect)gui_rects["timer_slider_key"], sliderkey_time);
                     if (candy_prefabs.Count > 1)
                     {
-                        candy_variety = checked((int)GUI.VerticalSlider((Rect)gui_rects["variety_slider"], (float)candy_variety, candy_prefabs.Count, 1));
+                        candy_variety = checked((int)GUI.VerticalSlider((Rect)gui_rects["variety_slider"], candy_variety, candy_prefabs.Count, 1));
                     }
 
                     GUI.Box((Rect)gui_rects["ip_notification_rect"], RuntimeServices.op_Addition("Server IP: ", Network.player.ipAddress));
@@ -1038,7 +1038,7 @@ public partial class MainController : MonoBehaviour
             }
 
             prefab = parts[2];
-            candy_color = new Color((float)int.Parse(parts[3]), (float)int.Parse(parts[4]), (float)int.Parse(parts[5]));
+            candy_color = new Color(int.Parse(parts[3]), int.Parse(parts[4]), int.Parse(parts[5]));
             if (Network.isClient)
             {
                 swipe_vector = _self_.AdjustAngle(new Vector2(Convert.ToSingle(parts[6]), Convert.ToSingle(parts[7])));
@@ -1150,7 +1150,7 @@ public partial class MainController : MonoBehaviour
         Ray ray = Camera.main.ScreenPointToRay(location);
         ray.origin = ray.origin - ray.direction*2;
         RaycastHit hit = new RaycastHit();
-        if (Physics.Raycast(ray, out hit) && ((bool)((UnityEngine.Object)hit.transform.GetComponent("bowl")) || (bool)((UnityEngine.Object)hit.transform.GetComponent("candy"))))
+        if (Physics.Raycast(ray, out hit) && ((bool)hit.transform.GetComponent("bowl") || (bool)hit.transform.GetComponent("candy")))
         {
             return hit.transform;
         }
@@ -1489,12 +1489,12 @@ public partial class MainController : MonoBehaviour
         Debug.DrawRay(ray.origin, ray.direction, Color.green, 1.5f);
         RaycastHit hit = new RaycastHit();
         string warning_side = default(string);
-        if (Physics.Raycast(ray, out hit) && (bool)((UnityEngine.Object)hit.transform.GetComponent("playerwall")))
+        if (Physics.Raycast(ray, out hit) && (bool)hit.transform.GetComponent("playerwall"))
         {
             playerwall wall = (playerwall)hit.transform.GetComponent("playerwall");
             if (!(Network.isServer))
             {
-                float angle = _self_.GetAngle((Vector2)screen_swipe_vector);
+                float angle = _self_.GetAngle(screen_swipe_vector);
                 if (0 < angle && angle < 60)
                 {
                     warning_side = "left";

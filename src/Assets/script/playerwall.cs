@@ -56,7 +56,7 @@ public class playerwall : MonoBehaviour
 			if (other_collision.tag == "bowl")
 			{
 				candy candy_component = (candy)other_collision.GetComponent("candy");
-				((Component)Camera.main.GetComponent("MainController")).SendMessage("PickedBowl", new Hash
+				Camera.main.GetComponent("MainController").SendMessage("PickedBowl", new Hash
 				{
 					{
 						"side",
@@ -73,7 +73,7 @@ public class playerwall : MonoBehaviour
 				candy candy_component = (candy)other_collision.GetComponent("candy");
 				if (Network.isServer)
 				{
-					((Component)Camera.main.GetComponent("MainController")).SendMessage("SendCandy", new Hash
+					Camera.main.GetComponent("MainController").SendMessage("SendCandy", new Hash
 					{
 						{
 							"side",
@@ -109,7 +109,7 @@ public class playerwall : MonoBehaviour
 						direction = "right";
 						to = left[main.player_number];
 					}
-					((Component)main).SendMessage("SendCandy", new Hash
+					main.SendMessage("SendCandy", new Hash
 					{
 						{
 							"side",
