@@ -240,16 +240,12 @@ public partial class MainController : MonoBehaviour
 
     public void Start()
     {
-        MainController _self_ = this;
-
-        _self_.Initialize(true);
+        Initialize(true);
 
     }
 
     public void Initialize(bool first)
     {
-        MainController _self_ = this;
-
         game_state = "menu";
         join_by_ip = false;
         ready_players = new List();
@@ -274,7 +270,7 @@ public partial class MainController : MonoBehaviour
 
         if (first)
         {
-            foreach (object warn_name in new List(new WarningImageNames(_self_)))
+            foreach (object warn_name in new List(new WarningImageNames(this)))
             {
                 warning_imgs[warn_name] = Resources.Load(RuntimeServices.op_Addition("warning_", warn_name));
             }
@@ -306,8 +302,6 @@ public partial class MainController : MonoBehaviour
 
     public void FixedUpdate()
     {
-        MainController _self_ = this;
-
         foreach (Touch touch in Input.touches)
         {
             if (touch.phase == TouchPhase.Began)
@@ -318,10 +312,10 @@ public partial class MainController : MonoBehaviour
                     "pick_bowl"
                 })))
                 {
-                    Transform touched_object = _self_.TouchedObject(touch.position);
+                    Transform touched_object = TouchedObject(touch.position);
                     if (touched_object != null)
                     {
-                        _self_.GrabCandy(touched_object, touch.position);
+                        GrabCandy(touched_object, touch.position);
                         current_touches[touch.fingerId] = new List(new object[]
                        {
                             touch.position,
@@ -331,7 +325,7 @@ public partial class MainController : MonoBehaviour
                     }
                     else
                     {
-                        _self_.EmptyTouch(touch.position);
+                        EmptyTouch(touch.position);
                     }
 
                 }
@@ -387,7 +381,7 @@ public partial class MainController : MonoBehaviour
                            {
                                 1
                             }))), speed_factor);
-                            _self_.WarnPlayer((Transform)RuntimeServices.GetProperty(RuntimeServices.GetSlice(current_touches[touch.fingerId], string.Empty, new object[]
+                            WarnPlayer((Transform)RuntimeServices.GetProperty(RuntimeServices.GetSlice(current_touches[touch.fingerId], string.Empty, new object[]
                            {
                                 2
                             }), "transform"), (Vector2)swipe_vector);
@@ -422,8 +416,6 @@ public partial class MainController : MonoBehaviour
 
     public void OnGUI()
     {
-        MainController _self_ = this;
-
         if (GUI.skin != gui_skin)
         {
             GUI.skin = gui_skin;
@@ -443,7 +435,7 @@ public partial class MainController : MonoBehaviour
             }
             else
             {
-                _self_.Initialize(false);
+                Initialize(false);
             }
 
         }
@@ -465,14 +457,14 @@ public partial class MainController : MonoBehaviour
 
             if (GUI.Button((Rect)gui_rects["start_button"], "Open a bag!"))
             {
-                _self_.StartGameServer();
+                StartGameServer();
             }
 
             if (!string.IsNullOrEmpty(server_ip) && !string.IsNullOrEmpty(server_name))
             {
                 if (GUI.Button((Rect)gui_rects["join_button"], RuntimeServices.op_Addition("Share candy with\n", server_name)))
                 {
-                    _self_.ConnectToServer();
+                    ConnectToServer();
                 }
 
             }
@@ -541,7 +533,7 @@ public partial class MainController : MonoBehaviour
                         });
                         picking_player = 0;
                         transition = Time.time + 0.75f;
-                        _self_.SpawnBowls();
+                        SpawnBowls();
                     }
 
                 }
@@ -571,7 +563,7 @@ public partial class MainController : MonoBehaviour
                 if (Network.isServer)
                 {
                     GUI.Box((Rect)gui_rects["fullscreen_rect"], "GET READY");
-                    _self_.StartGame();
+                    StartGame();
                 }
 
             }
@@ -628,10 +620,10 @@ public partial class MainController : MonoBehaviour
                 if (e.type == EventType.MouseDown)
                 {
                     Vector2 click_position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);
-                    Transform clicked_object = _self_.TouchedObject(click_position);
+                    Transform clicked_object = TouchedObject(click_position);
                     if (clicked_object != null)
                     {
-                        _self_.GrabCandy(clicked_object, click_position);
+                        GrabCandy(clicked_object, click_position);
                         current_touches["click"] = new List(new object[]
                        {
                             click_position,
@@ -641,7 +633,7 @@ public partial class MainController : MonoBehaviour
                     }
                     else
                     {
-                        _self_.EmptyTouch(click_position);
+                        EmptyTouch(click_position);
                     }
 
                 }
@@ -661,7 +653,7 @@ public partial class MainController : MonoBehaviour
                         {
                             try
                             {
-                                _self_.WarnPlayer((Transform)RuntimeServices.GetProperty(RuntimeServices.GetSlice(current_touches["click"], string.Empty, new object[]
+                                WarnPlayer((Transform)RuntimeServices.GetProperty(RuntimeServices.GetSlice(current_touches["click"], string.Empty, new object[]
                                {
                                     2
                                 }), "transform"), swipe_vector);
@@ -709,25 +701,25 @@ public partial class MainController : MonoBehaviour
                         {
                             if (e.type == EventType.KeyUp && e.keyCode == KeyCode.C)
                             {
-                                _self_.SpawnCandy("50", default(NetworkMessageInfo));
+                                SpawnCandy("50", default(NetworkMessageInfo));
                             }
                             else
                             {
                                 if (e.type == EventType.KeyUp && e.keyCode == KeyCode.Alpha1)
                                 {
-                                    _self_.AddWarning("left");
+                                    AddWarning("left");
                                 }
                                 else
                                 {
                                     if (e.type == EventType.KeyUp && e.keyCode == KeyCode.Alpha2)
                                     {
-                                        _self_.AddWarning("center");
+                                        AddWarning("center");
                                     }
                                     else
                                     {
                                         if (e.type == EventType.KeyUp && e.keyCode == KeyCode.Alpha3)
                                         {
-                                            _self_.AddWarning("right");
+                                            AddWarning("right");
                                         }
 
                                     }
@@ -755,8 +747,6 @@ public partial class MainController : MonoBehaviour
 
     public void StartGame()
     {
-        MainController _self_ = this;
-
         int r_count = checked((int)(1 + candy_colors.Count*0.1));
         int y_count = checked((int)(1 + candy_colors.Count*0.2));
         while (r_count > 0)
@@ -794,20 +784,18 @@ public partial class MainController : MonoBehaviour
             "game"
         });
         game_state = "game";
-        _self_.ToggleWalls(false);
-        _self_.SpawnCandy(num_candies.ToString(), default(NetworkMessageInfo));
+        ToggleWalls(false);
+        SpawnCandy(num_candies.ToString(), default(NetworkMessageInfo));
         transition = Time.time + 0.75f;
     }
 
     public void SpawnBowls()
     {
-        MainController _self_ = this;
-
         List used_colors = new List();
         object color;
         while (used_colors.Count < 4)
         {
-            color = _self_.choice(candy_colors);
+            color = choice(candy_colors);
             if (RuntimeServices.ToBool(RuntimeServices.InvokeBinaryOperator("op_NotMember", color, used_colors)))
             {
                 used_colors.Add(color);
@@ -942,8 +930,6 @@ public partial class MainController : MonoBehaviour
 
     public void SendCandy(object candy_info)
     {
-        MainController _self_ = this;
-
         string info_string = new List(new object[]
        {
             "1",
@@ -967,7 +953,7 @@ public partial class MainController : MonoBehaviour
         }), 3);
         if (!is_bottom)
         {
-            _self_.AdjustAngle(swipe_vector);
+            AdjustAngle(swipe_vector);
         }
 
         if (Network.isServer)
@@ -998,8 +984,6 @@ public partial class MainController : MonoBehaviour
     [RPC]
     public void SpawnCandy(string info_string, NetworkMessageInfo info)
     {
-        MainController _self_ = this;
-
         string[] parts = info_string.Split(new char[]
        {
             '#'
@@ -1041,7 +1025,7 @@ public partial class MainController : MonoBehaviour
             candy_color = new Color(int.Parse(parts[3]), int.Parse(parts[4]), int.Parse(parts[5]));
             if (Network.isClient)
             {
-                swipe_vector = _self_.AdjustAngle(new Vector2(Convert.ToSingle(parts[6]), Convert.ToSingle(parts[7])));
+                swipe_vector = AdjustAngle(new Vector2(Convert.ToSingle(parts[6]), Convert.ToSingle(parts[7])));
             }
 
         }
@@ -1051,14 +1035,14 @@ public partial class MainController : MonoBehaviour
             if (parts.Length == 1)
             {
                 side = string.Empty;
-                object chosen_prefab = _self_.choice(candy_prefabs);
+                object chosen_prefab = choice(candy_prefabs);
                 if (!(chosen_prefab is string))
                 {
                     chosen_prefab = RuntimeServices.Coerce(chosen_prefab, typeof(string));
                 }
 
                 prefab = (string)chosen_prefab;
-                candy_color = (Color)_self_.choice(candy_colors);
+                candy_color = (Color)choice(candy_colors);
                 swipe_vector = Vector2.zero;
             }
 
@@ -1160,9 +1144,7 @@ public partial class MainController : MonoBehaviour
 
     public void EmptyTouch(Vector2 location)
     {
-        MainController _self_ = this;
-
-        object miss_sound = _self_.choice(miss_sounds);
+        object miss_sound = choice(miss_sounds);
         if (!(miss_sound is AudioClip))
         {
             miss_sound = RuntimeServices.Coerce(miss_sound, typeof(AudioClip));
@@ -1191,10 +1173,8 @@ public partial class MainController : MonoBehaviour
     [RPC]
     public void SetGameState(string state)
     {
-        MainController _self_ = this;
-
         game_state = state;
-        _self_.ToggleWalls(true);
+        ToggleWalls(true);
         if (state == "game" && Network.isClient)
         {
             GameObject[] previous_candies = GameObject.FindGameObjectsWithTag("candy");
@@ -1232,8 +1212,6 @@ public partial class MainController : MonoBehaviour
     [RPC]
     public void Ready(int player_num)
     {
-        MainController _self_ = this;
-
         if (Network.isServer && RuntimeServices.op_NotMember(player_num, ready_players))
         {
             ready_players.Add(player_num);
@@ -1242,7 +1220,7 @@ public partial class MainController : MonoBehaviour
         {
             if (ready_players.Count == Network.connections.Length)
             {
-                _self_.StartGame();
+                StartGame();
             }
 
         }
@@ -1374,8 +1352,6 @@ public partial class MainController : MonoBehaviour
 
     public void join_by_ip_window(object window_id)
     {
-        MainController _self_ = this;
-
         server_ip = GUI.TextField((Rect)gui_rects["warning_dialog_text"], server_ip, 15);
         if (GUI.Button((Rect)gui_rects["warning_dialog_okay"], "Okay"))
         {
@@ -1388,7 +1364,7 @@ public partial class MainController : MonoBehaviour
                 return;
             }
 
-            _self_.ConnectToServer();
+            ConnectToServer();
         }
 
         if (GUI.Button((Rect)gui_rects["warning_dialog_cancel"], "Cancel"))
@@ -1400,15 +1376,13 @@ public partial class MainController : MonoBehaviour
 
     public void network_error_window(object window_id)
     {
-        MainController _self_ = this;
-
         GUI.Box((Rect)gui_rects["warning_dialog_text"], network_error.ToString());
         if (GUI.Button((Rect)gui_rects["warning_dialog_okay"], "Okay"))
         {
             this.networkView.RPC("DisconnectGame", RPCMode.All, new object[0]);
             network_error = string.Empty;
             network_haserror = false;
-            _self_.Initialize(false);
+            Initialize(false);
         }
 
     }
@@ -1435,11 +1409,10 @@ public partial class MainController : MonoBehaviour
 
     public Vector2 AdjustAngle(Vector2 target)
     {
-        MainController _self_ = this;
-        float angle = _self_.GetAngle(target);
+        float angle = GetAngle(target);
         if (angle > 45 && angle <= 135)
         {
-            target = _self_.RotateVector(target, 90);
+            target = RotateVector(target, 90);
             Debug.Log(RuntimeServices.op_Addition(angle.ToString(), ": Going right, adjusting."));
             Debug.DrawLine(Vector3.zero, new Vector3(target.x, 0, target.y), Color.green, 2);
         }
@@ -1447,7 +1420,7 @@ public partial class MainController : MonoBehaviour
         {
             if (angle > 135 && angle <= 225)
             {
-                target = _self_.RotateVector(target, 180);
+                target = RotateVector(target, 180);
                 Debug.Log(RuntimeServices.op_Addition(angle.ToString(), ": Going up, adjusting."));
                 Debug.DrawLine(Vector3.zero, new Vector3(target.x, 0, target.y), Color.green, 2);
             }
@@ -1455,7 +1428,7 @@ public partial class MainController : MonoBehaviour
             {
                 if (angle > 225 && angle < 315)
                 {
-                    target = _self_.RotateVector(target, -90);
+                    target = RotateVector(target, -90);
                     Debug.Log(RuntimeServices.op_Addition(angle.ToString(), ": Going left, adjusting."));
                     Debug.DrawLine(Vector3.zero, new Vector3(target.x, 0, target.y), Color.green, 2);
                 }
@@ -1477,8 +1450,6 @@ public partial class MainController : MonoBehaviour
 
     public void WarnPlayer(Transform candy, Vector2 swipe_vector)
     {
-        MainController _self_ = this;
-
         if (game_state == "pick_bowl")
         {
             return;
@@ -1494,7 +1465,7 @@ public partial class MainController : MonoBehaviour
             playerwall wall = (playerwall)hit.transform.GetComponent("playerwall");
             if (!(Network.isServer))
             {
-                float angle = _self_.GetAngle(screen_swipe_vector);
+                float angle = GetAngle(screen_swipe_vector);
                 if (0 < angle && angle < 60)
                 {
                     warning_side = "left";
@@ -1639,10 +1610,8 @@ public partial class MainController : MonoBehaviour
     [RPC]
     public void DisconnectGame()
     {
-        MainController _self_ = this;
-
         Network.Disconnect();
-        _self_.Initialize(false);
+        Initialize(false);
     }
 
     public void OnFailedToConnect(NetworkConnectionError error)
