@@ -11,15 +11,15 @@ public partial class MainController : MonoBehaviour
 		[System.Serializable]
 		internal class Enumerator : IEnumerator<string>, System.IDisposable, System.ICloneable
 		{
-			private HexToIPClosure generator;
+			private HexToIPClosure closure;
 
 			private IEnumerator<int> indices;
 
 			private string current;
 
-			public Enumerator(HexToIPClosure generator)
+			public Enumerator(HexToIPClosure closure)
 			{
-				this.generator = generator;
+				this.closure = closure;
 				Reset();
 			}
 
@@ -50,7 +50,7 @@ public partial class MainController : MonoBehaviour
 				if (indices.MoveNext())
 				{
 					int index = indices.Current;
-					current = RuntimeServices.Mid(generator.ip_hex, index, checked(index + 2));
+					current = RuntimeServices.Mid(closure.ip_hex, index, checked(index + 2));
 					return true;
 				}
 				return false;
